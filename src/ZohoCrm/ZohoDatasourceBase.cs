@@ -13,6 +13,9 @@ using System.Net;
 using System.Net.Mail;
 using System.Web;
 using BravaLor.Datasources.RUS2015.Exceptions;
+using ZohoDatasourceBase = BravaLor.Datasources.Zoho.RUS2015.ZohoCrm2.ZohoDatasourceBase2;
+using ZohoGetInfoCreateToken = BravaLor.Datasources.Zoho.RUS2015.ZohoCrm2.ZohoGetInfoCreateToken2;
+using ZohoCrmEndpoint = BravaLor.Datasources.Zoho.RUS2015.ZohoCrm2.ZohoCrm2Endpoint;
 
 namespace BravaLor.Datasources.Zoho.RUS2015.ZohoCrm
 {
@@ -80,7 +83,7 @@ namespace BravaLor.Datasources.Zoho.RUS2015.ZohoCrm
                     return Endpoints.Select(e => e.Name).ToArray();
                 case ZohoGetInfoResource.CreateToken:
                     var getInfoCreateToken = JsonConvert.DeserializeObject<ZohoGetInfoCreateToken>(JsonDatasourceGetInfoRequest);
-                    return CreateAuthenticationToken("ZohoCRM/crmapi", getInfoCreateToken.Email, getInfoCreateToken.Password);
+                    return CreateAuthenticationToken(null, "ZohoCRM/crmapi", getInfoCreateToken.Email, getInfoCreateToken.Password);
                 default:
                     return "Unknown GetInfo request.";
             }
