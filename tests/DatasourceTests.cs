@@ -122,13 +122,13 @@ namespace BravaLor.Datasources.Zoho.RUS2015.Tests
         #region Paging
 
         [Theory]
-        [InlineData(nameof(ZohoCrmSimpleDatasource), 1, true)]
-        [InlineData(nameof(ZohoCrm2SimpleDatasource), 2, false)]
-        public void ASmallPortionReadsEveryRecordOnceOverSeveralPages(string ClassName, int Portion, bool KeepEmpty)
+        [InlineData(nameof(ZohoCrmSimpleDatasource), 1, "crm.zoho.com", true)]
+        [InlineData(nameof(ZohoCrm2SimpleDatasource), 2, "localhost", false)]
+        public void ASmallPortionReadsEveryRecordOnceOverSeveralPages(string ClassName, int Portion, string Host, bool KeepEmpty)
         {
             var records = ReadAll(Create(ClassName), Settings(ClassName), Portion);
 
-            Assert.Equal(Expected(ClassName == nameof(ZohoCrmSimpleDatasource) ? "crm.zoho.com" : "localhost", KeepEmpty), records);
+            Assert.Equal(Expected(Host, KeepEmpty), records);
         }
 
         [Theory]
