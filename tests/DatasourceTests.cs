@@ -84,9 +84,11 @@ namespace BravaLor.Datasources.Zoho.RUS2015.Tests
         [Fact]
         public void ZohoCrmReadsEveryPhoneFieldOfAccountsContactsAndLeads()
         {
-            var records = ReadAll(new ZohoCrmSimpleDatasource(), Settings(nameof(ZohoCrmSimpleDatasource)), 100);
+            var datasource = new ZohoCrmSimpleDatasource();
+            var records = ReadAll(datasource, Settings(nameof(ZohoCrmSimpleDatasource)), 100);
 
             Assert.Equal(Expected("crm.zoho.com", true), records);
+            Assert.Equal(DatasourceFieldType.STRING, datasource.AutoCreateFields().Single(f => f.Identifier == "DisplayName").FieldType);
         }
 
         [Fact]
@@ -172,25 +174,14 @@ namespace BravaLor.Datasources.Zoho.RUS2015.Tests
 
         #region Errors
 
-        [Fact]
-        public void ZohoCrmThrowsTheServersMessageForAWrongToken()
+        [Theory]
+        [InlineData(nameof(ZohoCrmSimpleDatasource))]
+        [InlineData(nameof(ZohoCrm2SimpleDatasource))]
+        public void AWrongTokenThrowsTheServersMessage(string ClassName)
         {
-            var exception = Assert.Throws<InvalidOperationException>(() => ReadAll(new ZohoCrmSimpleDatasource(), "{\"Token\":\"wrong\"}", 100));
+            var exception = Assert.Throws<InvalidOperationException>(() => ReadAll(Create(ClassName), "{\"Url\":\"https://localhost\",\"Token\":\"wrong\"}", 100));
 
             Assert.Contains("Invalid Ticket Id", exception.Message);
-        }
-
-        [Fact]
-        public void ZohoCrm2LogsAWrongTokenAsAnErrorAndReadsNothing()
-        {
-            var datasource = new ZohoCrm2SimpleDatasource();
-            var errors = new List<string>();
-            datasource.OnLog += (sender, e) => { if (e.LogLevel == DatasourceLogLevel.Error) errors.Add(e.Message); };
-
-            var records = ReadAll(datasource, "{\"Url\":\"https://localhost\",\"Token\":\"wrong\"}", 100);
-
-            Assert.Empty(records);
-            Assert.Contains(errors, m => m.Contains("Invalid Ticket Id"));
         }
 
         [Fact]

@@ -215,6 +215,8 @@ namespace BravaLor.Datasources.Zoho.RUS2015.ZohoCrm
                     var httpResponse = exc.Response as HttpWebResponse;
                     if (httpResponse != null)
                         fireLog(DatasourceLogLevel.Warning, string.Concat("HTTP Status Code: ", (int)httpResponse.StatusCode));
+                    // The error response is released before the exception leaves; only its status is used.
+                    if (exc.Response != null) exc.Response.Close();
                     var status = exc.Status;
                     switch (status)
                     {
@@ -502,8 +504,7 @@ namespace BravaLor.Datasources.Zoho.RUS2015.ZohoCrm
 
 
             result.Add(new DatasourceField { Identifier = constIdentifier, FieldLabel = constIdentifier, FieldType = DatasourceFieldType.STRING });
-            // Declared as INT even though it holds a name string.
-            result.Add(new DatasourceField { Identifier = constDisplayName, FieldLabel = constDisplayName, FieldType = DatasourceFieldType.INT });
+            result.Add(new DatasourceField { Identifier = constDisplayName, FieldLabel = constDisplayName, FieldType = DatasourceFieldType.STRING });
             result.Add(new DatasourceField { Identifier = constType, FieldLabel = constType, FieldType = DatasourceFieldType.STRING });
             result.Add(new DatasourceField { Identifier = constPhoneNumber, FieldLabel = constPhoneNumber, FieldType = DatasourceFieldType.PHONENUMBER });
             result.Add(new DatasourceField { Identifier = constPhoneLabel, FieldLabel = constPhoneLabel, FieldType = DatasourceFieldType.STRING });

@@ -224,7 +224,8 @@ namespace BravaLor.Datasources.Zoho.RUS2015.ZohoCrm2
 
                         // Parse Json
                         var response = Newtonsoft.Json.Linq.JObject.Parse(result)["response"];
-                        // A missing result is logged but not thrown; readData stays empty, which
+                        // An error in the response is thrown, so the endpoint never ends early as if
+                        // complete; one with neither result nor error leaves readData empty, which
                         // ends downloading for this endpoint below.
                         var queryResult = response["result"];
                         if (queryResult != null)
@@ -260,6 +261,7 @@ namespace BravaLor.Datasources.Zoho.RUS2015.ZohoCrm2
                             if (error != null)
                             {
                                 fireLog(DatasourceLogLevel.Error, $"The ZohoCRM API responds with error: {error["message"].ToString()}");
+                                throw new InvalidOperationException($"The ZohoCRM API responds with error: {error["message"].ToString()}");
                             }
                             else
                                 fireLog(DatasourceLogLevel.Error, $"The ZohoCRM API responds with no results: {response}");
@@ -272,6 +274,8 @@ namespace BravaLor.Datasources.Zoho.RUS2015.ZohoCrm2
                     var webResponse = webEx.Response as HttpWebResponse;
                     if (webResponse != null)
                         fireLog(DatasourceLogLevel.Error, $"HTTP Status Code: {(int)webResponse.StatusCode}");
+                    // The error response is released before the exception leaves; only its status is used.
+                    webEx.Response?.Close();
                     // Any HTTP error status, not only 401 or 403, is reported as an authorization
                     // failure.
                     switch (webEx.Status)
