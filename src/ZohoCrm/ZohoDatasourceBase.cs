@@ -13,8 +13,7 @@ using System.Net;
 using System.Net.Mail;
 using System.Web;
 using BravaLor.Datasources.RUS2015.Exceptions;
-using ZohoDatasourceBase = BravaLor.Datasources.Zoho.RUS2015.ZohoCrm2.ZohoDatasourceBase2;
-using ZohoGetInfoCreateToken = BravaLor.Datasources.Zoho.RUS2015.ZohoCrm2.ZohoGetInfoCreateToken2;
+using BravaLor.Datasources.Zoho.RUS2015.ZohoCrm2;
 using ZohoCrmEndpoint = BravaLor.Datasources.Zoho.RUS2015.ZohoCrm2.ZohoCrm2Endpoint;
 
 namespace BravaLor.Datasources.Zoho.RUS2015.ZohoCrm

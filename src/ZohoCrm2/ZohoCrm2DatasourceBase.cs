@@ -12,7 +12,7 @@ namespace BravaLor.Datasources.Zoho.RUS2015.ZohoCrm2
     /// Shared paging logic for reading CRM modules; subclasses decide how downloaded rows become
     /// output records and when to move to the next endpoint.
     /// </summary>
-    public abstract class ZohoCrm2DatasourceBase : ZohoDatasourceBase2
+    public abstract class ZohoCrm2DatasourceBase : ZohoDatasourceBase
     {
         #region Fields
 
@@ -120,7 +120,7 @@ namespace BravaLor.Datasources.Zoho.RUS2015.ZohoCrm2
                 case ZohoGetInfoResource.Info:
                     return Endpoints.Select(e => e.Name).ToArray();
                 case ZohoGetInfoResource.CreateToken:
-                    ZohoGetInfoCreateToken2 createtTokenRequest = JsonConvert.DeserializeObject<ZohoGetInfoCreateToken2>(JsonDatasourceGetInfoRequest);
+                    ZohoGetInfoCreateToken createtTokenRequest = JsonConvert.DeserializeObject<ZohoGetInfoCreateToken>(JsonDatasourceGetInfoRequest);
                     return CreateAuthenticationToken(createtTokenRequest.AccountUrl, "ZohoCRM/crmapi", createtTokenRequest.Email, createtTokenRequest.Password);
             }
 

@@ -19,7 +19,7 @@ namespace BravaLor.Datasources.Zoho.RUS2015.ZohoCrm2
     /// Shared base for the CRM plug-ins; it adds token creation from an e-mail address and
     /// password.
     /// </summary>
-    public abstract class ZohoDatasourceBase2 : DatasourceBase
+    public abstract class ZohoDatasourceBase : DatasourceBase
     {
 
         #region DatasourceBase implementation
@@ -126,7 +126,7 @@ namespace BravaLor.Datasources.Zoho.RUS2015.ZohoCrm2
         }
     }
 
-    public class ZohoGetInfoCreateToken2 : ZohoGetInfoBase
+    public class ZohoGetInfoCreateToken : ZohoGetInfoBase
     {
         public string AccountUrl { get; set; }
         public string Email { get; set; }
