@@ -74,8 +74,8 @@ namespace BravaLor.Datasources.Zoho.RUS2015.ZohoCrm
         /// </summary>
         protected override object DatasourceGetInfo(string JsonDatasourceGetInfoRequest)
         {
-            var x = JsonConvert.DeserializeObject<ZohoGetInfoBase>(JsonDatasourceGetInfoRequest);
-            switch (x.Resource)
+            var baseRequest = JsonConvert.DeserializeObject<ZohoGetInfoBase>(JsonDatasourceGetInfoRequest);
+            switch (baseRequest.Resource)
             {
                 case ZohoGetInfoResource.Info:
                     // Returns the module names in read order.
@@ -182,12 +182,10 @@ namespace BravaLor.Datasources.Zoho.RUS2015.ZohoCrm
                                         // Each FL entry becomes one key/value pair, val to
                                         // content. A duplicate val within a row throws from
                                         // ToDictionary.
-                                        var newData1 = rowsToken.Select(row => row["FL"]).Select(data => data.ToDictionary(kvp => kvp.Value<string>("val"), kvp => kvp.Value<string>("content")));
-                                        result.AddRange(newData1);
+                                        result.AddRange(rowsToken.Select(row => row["FL"]).Select(data => data.ToDictionary(kvp => kvp.Value<string>("val"), kvp => kvp.Value<string>("content"))));
                                         break;
                                     case JTokenType.Object:
-                                        var newData2 = rowsToken["FL"].ToDictionary(kvp => kvp.Value<string>("val"), kvp => kvp.Value<string>("content"));
-                                        result.Add(newData2);
+                                        result.Add(rowsToken["FL"].ToDictionary(kvp => kvp.Value<string>("val"), kvp => kvp.Value<string>("content")));
                                         break;
                                     default:
                                         fireLog(DatasourceLogLevel.Warning, "Unexpected results from API");
@@ -216,8 +214,7 @@ namespace BravaLor.Datasources.Zoho.RUS2015.ZohoCrm
                         fireLog(DatasourceLogLevel.Warning, string.Concat("HTTP Status Code: ", (int)httpResponse.StatusCode));
                     // The error response is released before the exception leaves; only its status is used.
                     if (exc.Response != null) exc.Response.Close();
-                    var status = exc.Status;
-                    switch (status)
+                    switch (exc.Status)
                     {
                         // Any HTTP error status is reported as an authorization failure. Other
                         // network failures are rethrown unchanged.
@@ -343,15 +340,15 @@ namespace BravaLor.Datasources.Zoho.RUS2015.ZohoCrm
                 // Portion counts CRM records here, but each record expands into 2 to 6 phone
                 // records. The buffer can therefore overshoot, and the rest is kept for later
                 // calls.
-                var newData1 = ReadNextDataFromZohoCrm(Portion);
+                var newData = ReadNextDataFromZohoCrm(Portion);
 
-                if (newData1 != null)
+                if (newData != null)
                 {
                     // A module name with no case here is read but produces no records.
                     switch (_endpointEnumerator.Current.Name)
                     {
                         case "Accounts":
-                            foreach (var account in newData1)
+                            foreach (var account in newData)
                             {
                                 // An Account yields two records, a Contact six and a Lead three,
                                 // one for each field label.
@@ -360,7 +357,7 @@ namespace BravaLor.Datasources.Zoho.RUS2015.ZohoCrm
                             }
                             break;
                         case "Contacts":
-                            foreach (var contact in newData1)
+                            foreach (var contact in newData)
                             {
                                 _data.Add(new ZohoCrmContactSimplePhoneRecord(contact, "Phone"));
                                 _data.Add(new ZohoCrmContactSimplePhoneRecord(contact, "Home Phone"));
@@ -371,7 +368,7 @@ namespace BravaLor.Datasources.Zoho.RUS2015.ZohoCrm
                             }
                             break;
                         case "Leads":
-                            foreach (var lead in newData1)
+                            foreach (var lead in newData)
                             {
                                 _data.Add(new ZohoCrmLeadSimplePhoneRecord(lead, "Phone"));
                                 _data.Add(new ZohoCrmLeadSimplePhoneRecord(lead, "Fax"));
@@ -418,7 +415,7 @@ namespace BravaLor.Datasources.Zoho.RUS2015.ZohoCrm
 
         void ZohoCrmSimpleDatasource_OnEndpointProgressInfo(object sender, DatasourceEndpointProgressInfoEventArgs e)
         {
-            _endpointProgress = (int)e.Progress;
+            _endpointProgress = e.Progress;
             _endpointTotalRecords = e.TotalRecords;
 
             // Overall progress is the finished modules' total plus the current module's progress.
