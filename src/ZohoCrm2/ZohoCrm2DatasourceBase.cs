@@ -120,8 +120,8 @@ namespace BravaLor.Datasources.Zoho.RUS2015.ZohoCrm2
                 case ZohoGetInfoResource.Info:
                     return Endpoints.Select(e => e.Name).ToArray();
                 case ZohoGetInfoResource.CreateToken:
-                    ZohoGetInfoCreateToken createtTokenRequest = JsonConvert.DeserializeObject<ZohoGetInfoCreateToken>(JsonDatasourceGetInfoRequest);
-                    return CreateAuthenticationToken(createtTokenRequest.AccountUrl, "ZohoCRM/crmapi", createtTokenRequest.Email, createtTokenRequest.Password);
+                    ZohoGetInfoCreateToken createTokenRequest = JsonConvert.DeserializeObject<ZohoGetInfoCreateToken>(JsonDatasourceGetInfoRequest);
+                    return CreateAuthenticationToken(createTokenRequest.AccountUrl, "ZohoCRM/crmapi", createTokenRequest.Email, createTokenRequest.Password);
             }
 
             // Unrecognised resources return a message string instead of throwing.
@@ -240,15 +240,12 @@ namespace BravaLor.Datasources.Zoho.RUS2015.ZohoCrm2
                                 // field name to value; a repeated field name in one row makes
                                 // ToDictionary throw.
                                 case Newtonsoft.Json.Linq.JTokenType.Array:
-                                    IEnumerable<Dictionary<string, string>> dataRecords =
-                                        results.Select(row => row["FL"]).Select(data => data.ToDictionary(kvp => kvp.Value<string>("val"), kvp => kvp.Value<string>("content")));
-                                    readData.AddRange(dataRecords);
+                                    readData.AddRange(results.Select(row => row["FL"]).Select(data => data.ToDictionary(kvp => kvp.Value<string>("val"), kvp => kvp.Value<string>("content"))));
 
                                     break;
                                 case Newtonsoft.Json.Linq.JTokenType.Object:
                                     // convert record into dictionary
-                                    var dataRecord = results["FL"].ToDictionary(kvp => kvp.Value<string>("val"), kvp => kvp.Value<string>("content"));
-                                    readData.Add(dataRecord);
+                                    readData.Add(results["FL"].ToDictionary(kvp => kvp.Value<string>("val"), kvp => kvp.Value<string>("content")));
                                     break;
                                 default:
                                     fireLog(DatasourceLogLevel.Error, "Unexpected results from API");
@@ -303,18 +300,18 @@ namespace BravaLor.Datasources.Zoho.RUS2015.ZohoCrm2
             }
 
             var count = _unprocessedData.Count;
-            var getnCount = Portion;
+            var returnCount = Portion;
 
             // Once the buffer cannot fill a portion and downloading is over, this call drains it
             // and marks the endpoint finished.
             if (count <= Portion)
             {
-                getnCount = count;
+                returnCount = count;
                 if (_finishedDownloading) _finishedReadingEndpoint = true;
             }
 
-            var returnData = _unprocessedData.GetRange(0, getnCount);
-            _unprocessedData.RemoveRange(0, getnCount);
+            var returnData = _unprocessedData.GetRange(0, returnCount);
+            _unprocessedData.RemoveRange(0, returnCount);
 
             return returnData;
         }

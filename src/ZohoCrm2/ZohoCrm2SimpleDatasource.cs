@@ -205,18 +205,18 @@ namespace BravaLor.Datasources.Zoho.RUS2015.ZohoCrm2
             }
 
             var count = _data.Count;
-            var getnCount = Portion;
+            var returnCount = Portion;
 
             // Signals the end to the host only on the call that hands out the final remaining
             // entries.
             if (count <= Portion)
             {
-                getnCount = count;
+                returnCount = count;
                 if (_endpointsDone) FinishedReading = true;
             }
 
-            var returnData = _data.GetRange(0, getnCount);
-            _data.RemoveRange(0, getnCount);
+            var returnData = _data.GetRange(0, returnCount);
+            _data.RemoveRange(0, returnCount);
 
             return returnData;
         }
@@ -370,8 +370,8 @@ namespace BravaLor.Datasources.Zoho.RUS2015.ZohoCrm2
         {
             public ZohoCrmAccountSimplePhoneRecord(string DomainUrl, Dictionary<string, string> Account, string PhoneKey) : base(DomainUrl)
             {
-                String callId;
-                if (Account.TryGetValue("ACCOUNTID", out callId)) Identifier = callId;
+                String identifier;
+                if (Account.TryGetValue("ACCOUNTID", out identifier)) Identifier = identifier;
                 String name;
                 if (Account.TryGetValue("Account Name", out name)) DisplayName = name;
                 Type = "Account";
@@ -385,8 +385,8 @@ namespace BravaLor.Datasources.Zoho.RUS2015.ZohoCrm2
         {
             public ZohoCrmContactSimplePhoneRecord(string DomainUrl, Dictionary<string, string> Contact, string PhoneKey) : base(DomainUrl)
             {
-                String callId;
-                if (Contact.TryGetValue("CONTACTID", out callId)) Identifier = callId;
+                String identifier;
+                if (Contact.TryGetValue("CONTACTID", out identifier)) Identifier = identifier;
                 String firstname;
                 // DisplayName starts null, so a contact with only a first name ends with a
                 // trailing space.
@@ -404,8 +404,8 @@ namespace BravaLor.Datasources.Zoho.RUS2015.ZohoCrm2
         {
             public ZohoCrmLeadSimplePhoneRecord(string DomainUrl, Dictionary<string, string> Lead, string PhoneKey) : base(DomainUrl)
             {
-                String callId;
-                if (Lead.TryGetValue("LEADID", out callId)) Identifier = callId;
+                String identifier;
+                if (Lead.TryGetValue("LEADID", out identifier)) Identifier = identifier;
                 String firstname;
                 if (Lead.TryGetValue("First Name", out firstname)) DisplayName += firstname + " ";
                 String lastname;
